@@ -18,7 +18,7 @@ internal sealed class LicenseClient
     public async Task<LicenseResponse> RequestLicenseAsync(
         SecurePackage package,
         DeviceIdentity device,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         var url = Combine(package.Header.ServerUrl, "/api/viewer/license");
         // No printer is passed here, so the request carries "printer": null.
@@ -44,7 +44,7 @@ internal sealed class LicenseClient
         SecurePackage package,
         DeviceIdentity device,
         PrinterInfo printer,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         var url = Combine(package.Header.ServerUrl, "/api/viewer/print");
         var request = new ViewerRequest(package, device, printer);
@@ -59,26 +59,27 @@ internal sealed class LicenseClient
             ?? throw new InvalidOperationException("The license server returned an empty response.");
     }
 
-    private static string Combine(string serverUrl, string path)
+    internal static string Combine(string serverUrl, string path)
     {
         // Only trailing slashes on the server URL are removed, so the path must begin with '/'.
         return serverUrl.TrimEnd('/') + path;
     }
 
     /// <summary>
-    /// Never throws. A body that is not the expected JSON falls back to a message with the numeric
-    /// status code, e.g. "(403)".
+    /// Never throws. A body that is not the expected JSON, or has no error text, falls back to a
+    /// message with the numeric status code, e.g. "(403)".
     /// </summary>
-    private static async Task<string> ReadErrorAsync(
+    internal static async Task<string> ReadErrorAsync(
         HttpResponseMessage response,
         CancellationToken cancellationToken)
     {
         try
         {
             var error = await response.Content.ReadFromJsonAsync<ErrorResponse>(cancellationToken);
-            // The fallback is used only when the body is JSON null or the error field is null. A
-            // missing field leaves Error as "".
-            return error?.Error ?? $"Server rejected the request ({(int)response.StatusCode}).";
+            // A missing or blank error field (Error stays "") gets the fallback too.
+            return string.IsNullOrWhiteSpace(error?.Error)
+                ? $"Server rejected the request ({(int)response.StatusCode})."
+                : error!.Error;
         }
         catch
         {

@@ -16,7 +16,7 @@ internal static class NativeProtection
     /// </summary>
     public static bool EnableScreenCaptureProtection(IWin32Window window)
     {
-        if (window.Handle == nint.Zero)
+        if (window.Handle == IntPtr.Zero)
         {
             return false;
         }
@@ -33,7 +33,7 @@ internal static class NativeProtection
 
     public static void DisableScreenCaptureProtection(IWin32Window window)
     {
-        if (window.Handle == nint.Zero)
+        if (window.Handle == IntPtr.Zero)
         {
             return;
         }
