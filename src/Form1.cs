@@ -512,12 +512,12 @@ public partial class Form1 : Form
         }
     }
 
-    private async Task OpenCustomerLibraryAsync()
+    private async Task OpenCustomerLibraryAsync(CustomerCredentials? credentials = null)
     {
         using var dialog = new CustomerLibraryDialog(
             _customerAccessClient,
             _device,
-            _customerAccessStore.Load());
+            credentials ?? _customerAccessStore.Load());
         if (dialog.ShowDialog(this) != DialogResult.OK ||
             dialog.Credentials is null ||
             dialog.SelectedDocument is null)
@@ -677,7 +677,7 @@ public partial class Form1 : Form
         }
         if (string.IsNullOrWhiteSpace(grantId))
         {
-            await OpenCustomerLibraryAsync();
+            await OpenCustomerLibraryAsync(credentials);
             return;
         }
 

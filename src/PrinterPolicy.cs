@@ -174,8 +174,10 @@ internal static class PrinterPolicy
                     StringProperty(printer, "Comment"));
             }
         }
-        catch
+        catch (NotImplementedException)
         {
+            // Mono has no WMI, so every printer takes the fallback. Any other failure is raised:
+            // printers whose driver and port could not be read are not passed.
         }
 
         return result;

@@ -1,3 +1,5 @@
+using System.Reflection;
+
 namespace SecurePdfViewer.Tests;
 
 public class LibraryTests
@@ -41,5 +43,30 @@ public class LibraryTests
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => new CustomerAccessClient().ActivateAsync(credentials, _device));
 
         Assert.Equal("The access token is not valid.", error.Message);
+    }
+
+    [Fact]
+    public void SecureLinkWithoutGrantOpensTheLibraryWithTheLinksCredentials()
+    {
+        var form = UiThread.Invoke(() => new Form1());
+        var open = typeof(Form1).GetMethod("OpenSecureUrlAsync", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        UiThread.Invoke(() =>
+        {
+            SynchronizationContext.Current!.Post(_ => open.Invoke(form, ["ixlatro-secure://open?server=https%3A%2F%2Fdocs.example.com&customerCode=C-7&accessToken=link-token"]), null);
+            return 0;
+        });
+
+        CustomerLibraryDialog? dialog = null;
+        for (var i = 0; i < 100 && dialog is null; i++)
+        {
+            Thread.Sleep(100);
+            dialog = UiThread.Invoke(() => Application.OpenForms.OfType<CustomerLibraryDialog>().FirstOrDefault());
+        }
+
+        Assert.NotNull(dialog);
+        var fields = UiThread.Invoke(() => new[] { "serverBox", "codeBox", "tokenBox" }.Select(name => dialog!.Controls.Find(name, true).Single().Text).ToList());
+        UiThread.Invoke(() => { dialog!.Close(); return 0; });
+        UiThread.Invoke(() => { form.Dispose(); return 0; });
+        Assert.Equal(new[] { "https://docs.example.com", "C-7", "link-token" }, fields);
     }
 }
