@@ -46,7 +46,9 @@ public class OpenProtectedFileTests
 
         Assert.Equal(pdf, package.Decrypt(cipher.Key));
         Assert.Equal(pdf, libraryPayload.Decrypt());
-        Assert.Throws<InvalidDataException>(() => package.Decrypt(TestData.Encrypt(pdf).Key));
+        // A fixed block, so that the wrong (all-zero) key always meets bad padding, not 1 time in 256 a valid one.
+        var zeroKey = Convert.ToBase64String(new byte[32]);
+        Assert.Throws<InvalidDataException>(() => SecurePackage.Decrypt(zeroKey, Convert.ToBase64String(new byte[16]), "3MtOV+wbqcUcWxJM+Sw7XA=="));
     }
 
     [Fact]
