@@ -99,7 +99,7 @@ internal static class PrinterPolicy
     public static bool LooksLikeVirtualPrinter(PrinterInfo printer)
     {
         // Fields are joined with spaces, so "Microsoft Print to PDF" matches on its name alone.
-        var fingerprint = string.Join(" ", [
+        var printerText = string.Join(" ", [
             printer.Name,
             printer.DriverName,
             printer.PortName,
@@ -109,7 +109,7 @@ internal static class PrinterPolicy
             printer.Comment
         ]).ToLowerInvariant();
 
-        if (BlockedText.Any(fingerprint.Contains))
+        if (BlockedText.Any(printerText.Contains))
         {
             return true;
         }
